@@ -47,8 +47,8 @@ internal sealed class QuantowerSource : ITradeSource, IDisposable
                 AccountId: a.Id,
                 // the slug is derived from the connection's vendor name.
                 BrokerServer: BrokerIds.Normalize(a.Connection.VendorName),
-                Vendor: a.Connection.VendorName ?? "",
-                AccountCurrency: a.AccountCurrency?.Id ?? a.AccountCurrency?.Name ?? ""))
+                BrokerName: a.Connection.VendorName ?? "",
+                Currency: a.AccountCurrency?.Id ?? a.AccountCurrency?.Name ?? ""))
             .Where(a => a.AccountId.Length > 0 && a.BrokerServer.Length > 0)
             .ToList();
     }
