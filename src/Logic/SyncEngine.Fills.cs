@@ -24,7 +24,8 @@ public sealed partial class SyncEngine
         List<FillItem> pending = [];
         for (var from = start; from < cutoff; from = from.AddDays(WindowDays))
         {
-            var to = from.AddDays(WindowDays) < cutoff ? from.AddDays(WindowDays) : cutoff;
+            var to = from.AddDays(WindowDays);
+            if (to > cutoff) to = cutoff;
             var fills = FillSelection.Select(source.History(a, from, to), live, from, to).Where(f => sent.Add(f.FillId)).ToList();
             foreach (var page in FillSelection.Pages(fills))
             {
