@@ -165,7 +165,8 @@ public sealed class IngestServer : IDisposable
     private Connection Find(string server, string account)
     {
         // an account is pending the first time it is heard of.
-        if (!connections.TryGetValue(server + "|" + account, out var c)) connections[server + "|" + account] = c = new Connection();
+        var id = server + "|" + account;
+        if (!connections.TryGetValue(id, out var c)) connections[id] = c = new Connection();
         return c;
     }
 
