@@ -18,8 +18,6 @@ public sealed class IngestServer : IDisposable
     private readonly HttpListener listener = new();
     private readonly string key;
     private readonly int rate;
-    // one lock for all state: requests are answered one at a time.
-    private readonly object gate = new();
     // times of the key's requests that were let through in the last minute.
     private readonly Queue<DateTime> recent = new();
     private readonly Dictionary<string, Connection> connections = [];
@@ -69,8 +67,8 @@ public sealed class IngestServer : IDisposable
             catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { return; }
             using var reader = new StreamReader(ctx.Request.InputStream);
             var text = await reader.ReadToEndAsync();
-            (int Status, JsonObject Body, int? RetryAfter) answer;
-            lock (gate) answer = Answer(ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath, ctx.Request.Headers["Authorization"], text);
+            // requests are answered one at a time by this loop, so the state needs no lock.
+            (int Status, JsonObject Body, int? RetryAfter) answer = Answer(ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath, ctx.Request.Headers["Authorization"], text);
             var json = answer.Body.ToJsonString();
             Console.WriteLine($"{ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath} {answer.Status} {json}");
             ctx.Response.StatusCode = answer.Status;
