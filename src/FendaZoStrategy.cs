@@ -62,8 +62,8 @@ public sealed class FendaZoStrategy : Strategy
         }
         // only absolute http or https URLs pass; a relative path or another scheme stops the run
         // before anything is built.
-        if (!Uri.TryCreate(BaseUrl?.Trim(), UriKind.Absolute, out var base0)
-            || (base0.Scheme != Uri.UriSchemeHttps && base0.Scheme != Uri.UriSchemeHttp))
+        if (!Uri.TryCreate(BaseUrl?.Trim(), UriKind.Absolute, out var baseUri)
+            || (baseUri.Scheme != Uri.UriSchemeHttps && baseUri.Scheme != Uri.UriSchemeHttp))
         {
             Log("QuaviDor URL is not valid. Use https://api.fillsync.example.", StrategyLoggingLevel.Error);
             return;
@@ -82,7 +82,7 @@ public sealed class FendaZoStrategy : Strategy
             return;
         }
 
-        api = new HttpQuaviDorApi(base0.ToString(), key);
+        api = new HttpQuaviDorApi(baseUri.ToString(), key);
         source = new QuantowerSource();
         engine = new SyncEngine(api, source, null,
             (text, error) => Log(text, error ? StrategyLoggingLevel.Error : StrategyLoggingLevel.Info));
