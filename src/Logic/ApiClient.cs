@@ -76,19 +76,19 @@ public sealed class HttpQuaviDorApi : IQuaviDorApi, IDisposable
         try
         {
             using var doc = JsonDocument.Parse(body);
-            var root2 = doc.RootElement;
-            if (root2.ValueKind == JsonValueKind.Object)
+            var rootElement = doc.RootElement;
+            if (rootElement.ValueKind == JsonValueKind.Object)
             {
                 // data is cloned because the document is disposed at the end of this block.
-                if (root2.TryGetProperty("data", out var d)) data = d.Clone();
-                if (root2.TryGetProperty("errorCode", out var e) && e.ValueKind == JsonValueKind.String)
+                if (rootElement.TryGetProperty("data", out var d)) data = d.Clone();
+                if (rootElement.TryGetProperty("errorCode", out var e) && e.ValueKind == JsonValueKind.String)
                     errorCode = e.GetString();
-                if (root2.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
+                if (rootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
                     errorMessage = m.GetString();
                 // the header value takes precedence; error.retryAfter in the body is read only
                 // when the header gave none, and only if it fits an int.
                 if (retryAfter is null
-                    && root2.TryGetProperty("error", out var errObj) && errObj.ValueKind == JsonValueKind.Object
+                    && rootElement.TryGetProperty("error", out var errObj) && errObj.ValueKind == JsonValueKind.Object
                     && errObj.TryGetProperty("retryAfter", out var ra) && ra.TryGetInt32(out var raSec))
                     retryAfter = raSec;
             }
