@@ -10,12 +10,12 @@ namespace FendaZo.Logic;
 public sealed partial class SyncEngine
 {
     /// <summary>false when the key is rejected (the caller stops ticking).</summary>
-    private async Task<bool> SendFillsAsync(AccountRef a, string? accountName, string? window1From, CancellationToken ct)
+    private async Task<bool> SendFillsAsync(AccountRef a, string? accountName, string? backfillFrom, CancellationToken ct)
     {
         var now = utcNow();
         // Fills younger than a minute wait for the next tick.
         var cutoff = now.AddSeconds(-FillSelection.MinAgeSeconds);
-        var start = ParseInstant(window1From) ?? now.AddDays(-WindowDays);
+        var start = ParseInstant(backfillFrom) ?? now.AddDays(-WindowDays);
         if (start < now.AddDays(-MaxBackfillDays)) start = now.AddDays(-MaxBackfillDays);
 
         var live = source.Live(a);

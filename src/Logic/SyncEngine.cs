@@ -95,10 +95,10 @@ public sealed partial class SyncEngine
         if (status != "bound") { Say(a.Key, StatusText(a, status, accountName), error: false); return true; }
 
         // Bound: send every fill.
-        var window1From = Str(heartbeat.Data, "backfillFrom");
+        var backfillFrom = Str(heartbeat.Data, "backfillFrom");
         // SendFillsAsync's result is passed straight back as the continue-or-stop flag for
         // TickAsync.
-        try { return await SendFillsAsync(a, accountName, window1From, ct).ConfigureAwait(false); }
+        try { return await SendFillsAsync(a, accountName, backfillFrom, ct).ConfigureAwait(false); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // The history read failed; log and retry next tick.
