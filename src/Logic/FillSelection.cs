@@ -32,7 +32,7 @@ public static class FillSelection
     public static IEnumerable<List<FillItem>> Pages(IReadOnlyList<FillItem> items)
     {
         // 250 fills give pages of 100, 100 and 50; an empty list gives none.
-        for (var i = 0; i < items.Count; i += 100)
-            yield return items.Skip(i).Take(100).ToList();
+        for (var i = 0; i < items.Count; i += Wire.PageSize)
+            yield return items.Skip(i).Take(Wire.PageSize).ToList();
     }
 }
