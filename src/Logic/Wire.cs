@@ -35,9 +35,9 @@ public static class Wire
     {
         platform = Platform,
         addonVersion = AddonVersion,
-        brokerServer = Trunc(a.BrokerServer, PageSize),
+        brokerServer = Trunc(a.BrokerServer, 100),
         brokerAccount = Trunc(a.AccountId, 64),
-        brokerName = string.IsNullOrWhiteSpace(a.BrokerName) ? null : Trunc(a.BrokerName, PageSize),
+        brokerName = string.IsNullOrWhiteSpace(a.BrokerName) ? null : Trunc(a.BrokerName, 100),
         accountCurrency = string.IsNullOrWhiteSpace(a.Currency) ? null : a.Currency,
     }, Options);
 
@@ -46,7 +46,7 @@ public static class Wire
     /// "backfillComplete" and the fills as "items".
     /// </summary>
     public static string Trades(AccountRef a, IReadOnlyList<FillItem> items, bool backfillComplete) =>
-        JsonSerializer.Serialize(new { platform = Platform, brokerServer = Trunc(a.BrokerServer, PageSize), brokerAccount = Trunc(a.AccountId, 64), backfillComplete, items }, Options);
+        JsonSerializer.Serialize(new { platform = Platform, brokerServer = Trunc(a.BrokerServer, 100), brokerAccount = Trunc(a.AccountId, 64), backfillComplete, items }, Options);
 
     /// <summary>
     /// Returns the string unchanged when it fits; a 70-character account id becomes its first 64
